@@ -62,7 +62,6 @@ class SqlServer
                         break;
                 }
             }
-            catch (EndOfStreamException) { }
             catch (IOException) { }
             finally
             {
