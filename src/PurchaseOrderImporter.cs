@@ -41,6 +41,7 @@ namespace MS_ImportPO
 
             foreach(DataRow row in dt.Rows)
             {
+                SqlDataReader dbreader = null;
                 // A bad row (non-numeric quantity, lookup failure) is logged and skipped, and the
                 // remaining rows are still processed.
                 try
@@ -62,7 +63,7 @@ namespace MS_ImportPO
 
                     // An item matching several inventory rows adds one Items row per match; an
                     // item with no match adds nothing and is not logged.
-                    SqlDataReader dbreader = dbCommand.ExecuteReader();
+                    dbreader = dbCommand.ExecuteReader();
                     while (dbreader.Read())
                     {
                         DataSetFilter.ItemsRow newItemsRow = ds.Items.NewItemsRow();
@@ -93,16 +94,15 @@ namespace MS_ImportPO
                             ds.Suppliers.AddSuppliersRow(newSuppliersRow);
                         }
                     }
-                    // The reader must be closed before the same connection runs another command.
-                    // If an exception occurs first, it stays open and later commands on this
-                    // connection fail too.
+                    // The reader must be closed before the same connection runs another command;
+                    // if an exception occurs first, the catch closes it.
                     dbreader.Close();
 
                     
                 }
                 catch (Exception e)
                 {
-
+                    dbreader?.Close();
                     Program.WriteToFile(string.Format("db.processPOs \r\n Error = {0}", e.ToString()));
                     
                 }

@@ -84,11 +84,12 @@ namespace MS_ImportPO.Tests
         }
 
         [Fact]
-        public void BadRows_NonNumericQuantityIsLoggedAndUnknownItemAddsNothing_TheRestImport()
+        public void BadRows_NonNumericQuantityAndNullCostAreLoggedAndUnknownItemAddsNothing_TheRestImport()
         {
             using (var server = new Server())
             {
-                server.Run("A100,three", "Z999,4", "B100,2");
+                server.Execute("INSERT INTO tblInventory VALUES ('C100', 'ACME', 1, 'AC-300', 'EA', NULL, 'Broken')");
+                server.Run("A100,three", "C100,1", "Z999,4", "B100,2");
                 Assert.Equal(new[] { "BOLT" }, server.Query("SELECT strSupplierID FROM tblPO"));
                 Assert.Equal(new[] { "B100|2" }, server.Query("SELECT strItemNumber, dblQuantityOrdered FROM tblPOLineItem"));
                 Assert.Contains("System.FormatException", File.ReadAllText(Directory.GetFiles(Path.Combine(server.Folder, "log"), "*.txt").Single()));
