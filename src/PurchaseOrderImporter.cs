@@ -120,8 +120,7 @@ namespace MS_ImportPO
                     string sSupplierID = supplier.Field<string>("SupplierID");
                     string sPaymentTerms = supplier.Field<string>("PaymentTerms");
 
-                    // If key generation fails this is an empty string, and the header and line
-                    // inserts still run with that PO number.
+                    // If key generation fails it throws, and this supplier's PO is not written.
                     string sPONumber = GetNewPurchaseOrderKey(dbSupplier);
                     int lngPRKeyLineItem = 0;
 
@@ -266,7 +265,7 @@ namespace MS_ImportPO
                 dbreader.Close();
 
                 // A missing row leaves key null, and a value with no '-' leaves lines[1] out of
-                // range. Either case ends in the catch and returns "".
+                // range. Either case ends in the catch, which logs and rethrows.
                 string[] lines = key.Split('-');
 
                 string sTempDate = lines[0];
@@ -304,7 +303,7 @@ namespace MS_ImportPO
             catch (Exception e)
             {
                 Program.WriteToFile(string.Format("db.GetNewPurchaseOrderKey \r\n Error = {0}", e.ToString()));
-                return "";
+                throw;
             }
         }
 

@@ -35,7 +35,7 @@ namespace MS_ImportPO.Tests
         }
 
         [Fact]
-        public void PONumbers_AnotherDayRestartsAtOne_TheSameDayContinuesTheStoredSequence()
+        public void PONumbers_AnotherDayRestartsAtOne_TheSameDayContinuesTheStoredSequence_NoNumberWritesNoPO()
         {
             using (var server = new Server())
             {
@@ -46,6 +46,10 @@ namespace MS_ImportPO.Tests
                 server.Run("B100,2");
                 Assert.Equal(new[] { Server.Today + "-0001", Server.Today + "-0007" }, server.Query("SELECT strPONumber FROM tblPO ORDER BY strPONumber"));
                 Assert.Equal(new[] { Server.Today + "-0008" }, server.Query("SELECT NextPONumber FROM tblPONextNumber"));
+
+                server.Execute("DELETE FROM tblPONextNumber");
+                server.Run("B100,2");
+                Assert.Equal(2, server.Query("SELECT strPONumber FROM tblPO").Count);
             }
         }
 
@@ -97,7 +101,7 @@ namespace MS_ImportPO.Tests
         }
 
         [Fact]
-        public void GetNewPurchaseOrderKey_ReturnsEmptyWithNoRowOrAValueWithoutDash()
+        public void GetNewPurchaseOrderKey_ThrowsWithNoRowOrAValueWithoutDash()
         {
             using (var server = new Server())
             using (var db = new SqlConnection(server.ConnectionString))
@@ -105,9 +109,9 @@ namespace MS_ImportPO.Tests
                 db.Open();
                 Program.sLogPath = Path.Combine(server.Folder, "log");
                 server.Execute("UPDATE tblPONextNumber SET NextPONumber = '2401010007'");
-                Assert.Equal("", PurchaseOrderImporter.GetNewPurchaseOrderKey(db));
+                Assert.ThrowsAny<Exception>(() => PurchaseOrderImporter.GetNewPurchaseOrderKey(db));
                 server.Execute("DELETE FROM tblPONextNumber");
-                Assert.Equal("", PurchaseOrderImporter.GetNewPurchaseOrderKey(db));
+                Assert.ThrowsAny<Exception>(() => PurchaseOrderImporter.GetNewPurchaseOrderKey(db));
             }
         }
     }
