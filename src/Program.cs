@@ -143,10 +143,10 @@ namespace MS_ImportPO
             }
             catch (Exception e)
             {
-                WriteToFile(string.Format("MS_AutomateTask.getUserConnectionString \r\n Error = {0}", e.ToString()));
-                // Returns an empty connection string on failure; Main then fails when it opens the
-                // connection.
-                return "";
+                // The log path is not known yet, so the error goes to the console, and Main cannot
+                // go on without a connection string.
+                Console.WriteLine(string.Format("MS_AutomateTask.getUserConnectionString \r\n Error = {0}", e.ToString()));
+                throw;
             }
 
 
