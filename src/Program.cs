@@ -239,12 +239,13 @@ namespace MS_ImportPO
                 }
 
                 // The moved file gets a timestamp prefix and always a .csv extension. Any failure,
-                // such as a locked file, is silently ignored.
+                // such as a locked file, is logged and the file stays where it is.
                 File.Move(SourceFileNamePath, string.Format("{0}\\temp\\{2}_{1}.csv", sLogPath, filename, DateTime.Now.ToString("yyyy-MM-dd_HH_mm_ss")));
             }
-            catch
+            catch (Exception e)
             {
                 //Unable to rename file
+                WriteToFile(string.Format("MS_ImportPO.RenameFile \r\n Error = {0}", e.ToString()));
             }
         }
 
