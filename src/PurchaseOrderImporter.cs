@@ -28,7 +28,7 @@ namespace MS_ImportPO
             int rowQtyIndex = 6;
             string sSQL = "";
 
-            // This connection and both commands are never closed or disposed here.
+            // This connection is closed once every PO is written.
             SqlConnection dbSupplier = new SqlConnection(ConnectionString);
             dbSupplier.Open();
             SqlCommand dbCommand = new SqlCommand("", dbSupplier);
@@ -233,6 +233,7 @@ namespace MS_ImportPO
 
             }
 
+            dbSupplier.Close();
         }
 
         /// <summary>
@@ -334,7 +335,7 @@ namespace MS_ImportPO
                 {
                     sResult = Convert.ToString(dbreader.GetValue(0).ToString());
                 }
-                // Resources are disposed only on the success path.
+                // Resources are disposed here on success, and the connection in the catch on error.
                 dbreader.Close();  dbreader.Dispose();
 
                 dbCommand.Dispose();
@@ -344,6 +345,7 @@ namespace MS_ImportPO
             }
             catch (Exception e)
             {
+                dbGeneral.Dispose();
                 throw (new Exception(String.Format("db.getDataField(): {0}", e.Message)));
             }
         }
