@@ -32,8 +32,8 @@ namespace MS_ImportPO
                 // Expects a single argument of the form user|file. A missing '|' throws before any
                 // logging is possible.
                 string[] arguments = args[0].Split('|');
-                var User = arguments[0].ToString();
-                var ImportFile = arguments[1].ToString();
+                var User = arguments[0];
+                var ImportFile = arguments[1];
                 Assembly objAssembly = Assembly.GetExecutingAssembly();
                 AssemblyName assemblyName = objAssembly.GetName();
 

@@ -71,13 +71,13 @@ namespace MS_ImportPO
                         newItemsRow["ItemNumber"] = ItemNumber;
                         newItemsRow["OrderQty"] = ItemQty;
                         newItemsRow["Description"] = dbreader["Description"].ToString();
-                        newItemsRow["UnitOfMeasure"] = (string)dbreader["UnitofMeasure"].ToString();
-                        newItemsRow["SupplierPartNumber"] = (string)dbreader["SupplierPartNumber"].ToString();
-                        newItemsRow["SupplierID"] = (string)dbreader["SupplierID"].ToString();
+                        newItemsRow["UnitOfMeasure"] = dbreader["UnitofMeasure"].ToString();
+                        newItemsRow["SupplierPartNumber"] = dbreader["SupplierPartNumber"].ToString();
+                        newItemsRow["SupplierID"] = dbreader["SupplierID"].ToString();
                         newItemsRow["dblCost"] = Convert.ToDouble(dbreader["Cost"]);
                         newItemsRow["TaxCategoryID"] = Convert.ToInt32(dbreader["lngTaxCategoryID"]);
 
-                        ds.Items.AddItemsRow((DataSetFilter.ItemsRow)newItemsRow);
+                        ds.Items.AddItemsRow(newItemsRow);
 
                         // Single quotes are doubled so a supplier ID containing a quote does not
                         // break the Select filter expression.
@@ -143,7 +143,7 @@ namespace MS_ImportPO
                     // Quantities are summed, and the other fields take the minimum of their
                     // values. Example: two rows of 3 and 5 give OrderQty 8.
                     var result = ds.Items.Where(x => x.SupplierID == sSupplierID)
-                        .AsEnumerable().GroupBy(x => x.Field<string>("ItemNumber")).Select(x => new
+                        .GroupBy(x => x.Field<string>("ItemNumber")).Select(x => new
                         {
                             ItemNumber = x.Key,
                             UOM = x.Min(y => y.Field<string>("UnitOfMeasure")),
@@ -333,7 +333,7 @@ namespace MS_ImportPO
                 dbreader.Read();
                 if (dbreader.HasRows)
                 {
-                    sResult = Convert.ToString(dbreader.GetValue(0).ToString());
+                    sResult = dbreader.GetValue(0).ToString();
                 }
                 // Resources are disposed here on success, and the connection in the catch on error.
                 dbreader.Close();  dbreader.Dispose();
