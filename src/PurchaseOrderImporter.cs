@@ -32,7 +32,6 @@ namespace MS_ImportPO
             SqlConnection dbSupplier = new SqlConnection(ConnectionString);
             dbSupplier.Open();
             SqlCommand dbCommand = new SqlCommand("", dbSupplier);
-            SqlCommand dbComm = new SqlCommand("", dbSupplier);
 
             Program.WriteToFile(Console.Title);
             // The count subtracts one from the row total, so one parsed row is assumed not to be
