@@ -192,13 +192,13 @@ namespace MS_ImportPO
                         // The first three lines are header lines and are skipped.
                         if(counter > 3)
                         {
-                            string[] rows = line.Split(',');
+                            string[] fields = line.Split(',');
 
                             // The column count is fixed by the first data line. A later line with
                             // more fields makes Rows.Add throw.
                             if (dtTextFileData.Columns.Count == 0)
                             {
-                                for (int c = 0; c < rows.Length; c++)
+                                for (int c = 0; c < fields.Length; c++)
                                 {
                                     dtTextFileData.Columns.Add(new DataColumn("Column" + c.ToString(), typeof(string)));
                                 }
@@ -208,7 +208,7 @@ namespace MS_ImportPO
                             // read and split.
                             if(!line.Contains("Report Printed on:") && !line.Contains(" ,,,,,,,"))
                             {
-                                dtTextFileData.Rows.Add(rows);
+                                dtTextFileData.Rows.Add(fields);
                             }
                         }
                         else

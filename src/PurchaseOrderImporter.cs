@@ -264,12 +264,12 @@ namespace MS_ImportPO
                 }
                 dbreader.Close();
 
-                // A missing row leaves key null, and a value with no '-' leaves lines[1] out of
+                // A missing row leaves key null, and a value with no '-' leaves keyParts[1] out of
                 // range. Either case ends in the catch, which logs and rethrows.
-                string[] lines = key.Split('-');
+                string[] keyParts = key.Split('-');
 
-                string sTempDate = lines[0];
-                string sTempSeqNum = lines[1];
+                string sTempDate = keyParts[0];
+                string sTempSeqNum = keyParts[1];
 
                 int intSeqNum = -1;
 
